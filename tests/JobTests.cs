@@ -7,7 +7,7 @@ using Xunit;
 
 namespace spurger.Tests
 {
-    // Runs against the SQL Server stand-in that stubs/run starts; each test begins with the same tables and rows.
+    // Runs against the stand-ins that stubs/run starts; each test begins with the same tables and rows.
     public class JobTests : IDisposable
     {
         private const string ConnectionString = "Server=127.0.0.1,14330;Encrypt=false;User ID=sa;Password=any";
@@ -61,6 +61,17 @@ namespace spurger.Tests
             await PurgeAsync(new DataPurgerOptions { CheckTemporalTables = true });
             Assert.Equal([0, 0, 0, 0, 0], Counts());
             Assert.Equal(2, Execute("SELECT temporal_type FROM sys.tables WHERE name = 'price'"));
+        }
+
+        [Fact]
+        public async Task RefusedLicense_PurgesNothing()
+        {
+            Environment.SetEnvironmentVariable("SPURGER_LICENSE_URL", "http://127.0.0.1:14331/license");
+            var output = new StringWriter();
+            Console.SetOut(output);
+            await Program.ProcessAsync(new Options { LicenseUser = "someone@example.com", ConnectionString = ConnectionString });
+            Assert.Contains("The email supplied doesn't apper to have a valid license.", output.ToString());
+            Assert.Equal([1, 1, 2, 1, 1], Counts());
         }
 
         private async Task PurgeAsync(DataPurgerOptions options) => await (await DataPurger.CreateAsync(connection, options)).PurgeAsync(connection);
