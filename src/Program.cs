@@ -10,7 +10,7 @@ internal class Program
     static void Main(string[] args)
     {
         var options = Parser.Default.ParseArguments<Options>(args)
-            .WithParsed(async opts => await ProcessAsync(opts))
+            .WithParsed(opts => ProcessAsync(opts).GetAwaiter().GetResult())
             .WithNotParsed(HandleParseError);
 
         Console.ReadKey();
