@@ -92,7 +92,7 @@ namespace spurger
 
         private static void SavePurchaseEmail(string purchaseId)
         {
-            string decryptedData = EncryptPurchaseId(purchaseId + " " + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.zzz"));
+            string decryptedData = EncryptPurchaseId(purchaseId + " " + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:sszzz"));
 
             File.Delete(PurchaseIdFilePath);
             File.WriteAllText(PurchaseIdFilePath, decryptedData);
