@@ -13,7 +13,7 @@ internal class Program
             .WithParsed(opts => ProcessAsync(opts).GetAwaiter().GetResult())
             .WithNotParsed(HandleParseError);
 
-        Console.ReadKey();
+        if (!Console.IsInputRedirected) Console.ReadKey();
 
     }
 
