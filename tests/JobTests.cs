@@ -64,12 +64,12 @@ namespace spurger.Tests
         }
 
         [Fact]
-        public async Task RefusedLicense_PurgesNothing()
+        public void RefusedLicense_PurgesNothing()
         {
             Environment.SetEnvironmentVariable("SPURGER_LICENSE_URL", "http://127.0.0.1:14331/license");
             var output = new StringWriter();
             Console.SetOut(output);
-            await Program.ProcessAsync(new Options { LicenseUser = "someone@example.com", ConnectionString = ConnectionString });
+            typeof(Program).Assembly.EntryPoint!.Invoke(null, [new[] { "-u", "someone@example.com", "-c", ConnectionString }]);
             Assert.Contains("The email supplied doesn't apper to have a valid license.", output.ToString());
             Assert.Equal([1, 1, 2, 1, 1], Counts());
         }
