@@ -43,7 +43,7 @@ internal class Program
             using (var connection = new SqlConnection(options.ConnectionString))
             {
                 connection.Open();
-                var toExclude = !string.IsNullOrEmpty(options.TablesToExlude) ? options.TablesToExlude.Split(',') : [];
+                var toExclude = !string.IsNullOrEmpty(options.TablesToExclude) ? options.TablesToExclude.Split(',') : [];
                 var toExcludeFormatted = new List<Table>();
                 foreach(var table in toExclude)
                 {

@@ -13,7 +13,7 @@ namespace spurger
         [Option('e', "exclude", Required = false, HelpText = "A comma-separated list of DB schemas to exclude.")]
         public string? SchemasToExclude { get; set; }
         [Option('i', "ignore", Required = false, HelpText = "A comma-separated list of tables to ignore.")]
-        public string? TablesToExlude { get; set; }
+        public string? TablesToExclude { get; set; }
         [Option('h', "history", Required = false, HelpText = "If set, temporal tables will also be purged.")]
         public bool IncludeTemporalTables { get; set; } = false;
         [Option('u', "user", Required = false, HelpText = "Specifies the user email that the license was purchased with. Requires internet connection to verify.")]
