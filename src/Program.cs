@@ -9,7 +9,7 @@ internal class Program
 {
     static void Main(string[] args)
     {
-        var options = Parser.Default.ParseArguments<Options>(args)
+        Parser.Default.ParseArguments<Options>(args)
             .WithParsed(opts => ProcessAsync(opts).GetAwaiter().GetResult())
             .WithNotParsed(HandleParseError);
 
